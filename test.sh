@@ -1,0 +1,7 @@
+#!/bin/sh
+# Builds the package into out/ and runs the tests under Mono (Debian's mono-devel is installed when mono is missing).
+set -e
+cd "$(dirname "$0")"
+command -v mono >/dev/null || { apt-get update -qq && DEBIAN_FRONTEND=noninteractive apt-get install -y -qq mono-devel; }
+dotnet build tests/DoomsDay.Native.Tests.csproj
+mono "$(dotnet nuget locals global-packages -l | sed 's/^global-packages: //')xunit.runner.console/2.9.3/tools/net48/xunit.console.exe" tests/bin/DoomsDay.Native.Tests.dll
