@@ -1,5 +1,5 @@
 #!/bin/sh
-# Builds the package into out/ and runs the tests under Mono (Debian's mono-devel is installed when mono is missing).
+# Builds out/ and runs the tests under Mono.
 set -e
 cd "$(dirname "$0")"
 command -v mono >/dev/null || { apt-get update -qq && DEBIAN_FRONTEND=noninteractive apt-get install -y -qq mono-devel; }

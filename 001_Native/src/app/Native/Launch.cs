@@ -1,14 +1,15 @@
 using System;
 using System.Globalization;
 using System.IO;
+using System.Linq;
 using System.Text;
 using System.Threading;
 
 namespace DoomsDay.Native {
 static class Program {
   static int Main(string[] args) {
-    int parent; long start;
-    if (args.Length != 3 || args[0] != "--entry-parent" || !int.TryParse(args[1], NumberStyles.None, CultureInfo.InvariantCulture, out parent) || !long.TryParse(args[2], NumberStyles.None, CultureInfo.InvariantCulture, out start)) return 2;
+    long number;
+    if (args.Length != 3 || args[0] != "--entry-parent" || !args.Skip(1).All(value => long.TryParse(value, NumberStyles.None, CultureInfo.InvariantCulture, out number))) return 2;
     var root = Path.GetDirectoryName(Path.GetFullPath(AppDomain.CurrentDomain.BaseDirectory).TrimEnd(Path.DirectorySeparatorChar));
     WindowsGameInstallationSetup setup = null;
     try {

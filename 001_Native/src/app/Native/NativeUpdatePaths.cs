@@ -7,27 +7,15 @@ using System.Threading;
 
 namespace DoomsDay.Native {
 static class NativeUpdatePaths {
-  internal static string HashText(string text) {
-    if (text == null || text.Length != 64 || !text.All(Uri.IsHexDigit)) throw new InvalidDataException("Invalid SHA-256 text.");
-    return text.ToLowerInvariant();
-  }
+  internal static string HashText(string text) { if (text == null || text.Length != 64 || !text.All(Uri.IsHexDigit)) throw new InvalidDataException("Invalid SHA-256 text."); return text.ToLowerInvariant(); }
   internal static string Hash(Stream stream, CancellationToken token) {
-    using (var sha = SHA256.Create()) {
-      var buffer = new byte[81920]; int read;
-      while ((read = stream.Read(buffer, 0, buffer.Length)) > 0) { token.ThrowIfCancellationRequested(); sha.TransformBlock(buffer, 0, read, null, 0); }
-      sha.TransformFinalBlock(buffer, 0, 0);
-      return BitConverter.ToString(sha.Hash).Replace("-", "").ToLowerInvariant();
-    }
+    token.ThrowIfCancellationRequested(); using (var sha = SHA256.Create()) return BitConverter.ToString(sha.ComputeHash(stream)).Replace("-", "").ToLowerInvariant();
   }
   internal static string FileHash(string path, CancellationToken token) { using (var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read)) return Hash(stream, token); }
   internal static void Copy(Stream input, Stream output, long length, CancellationToken token) {
-    var buffer = new byte[81920]; int read;
-    for (long left = length; left > 0; left -= read) {
-      token.ThrowIfCancellationRequested();
-      if ((read = input.Read(buffer, 0, (int)Math.Min(buffer.Length, left))) <= 0) throw new InvalidDataException("Source is shorter than expected.");
-      output.Write(buffer, 0, read);
-    }
-    if (input.ReadByte() != -1) throw new InvalidDataException("Source is longer than expected.");
+    var buffer = new byte[81920]; int read; var left = length;
+    for (; left > 0 && (read = input.Read(buffer, 0, (int)Math.Min(buffer.Length, left))) > 0; left -= read) { token.ThrowIfCancellationRequested(); output.Write(buffer, 0, read); }
+    if (left != 0 || input.ReadByte() != -1) throw new InvalidDataException("Source length differs.");
   }
   internal static void NoReparse(string path) {
     for (var current = Path.GetFullPath(path); current != null; current = Path.GetDirectoryName(current))
@@ -38,7 +26,7 @@ static class NativeUpdatePaths {
     if (!string.Equals(Path.GetFullPath(stream.Name), Path.GetFullPath(path), StringComparison.OrdinalIgnoreCase) || directory != Directory.Exists(path)) throw new InvalidDataException("Opened file is not " + path);
   }
   internal static void DirectoryIdentity(string path) { NoReparse(path); if (!Directory.Exists(path)) throw new DirectoryNotFoundException(path); }
-  // Windows pins the parent folder with an open handle; Mono has no folder handle to hold, so the pin checks the folder once.
+  // Mono holds no folder handle: the pin checks the parent once.
   internal static IDisposable PinParent(string path) { DirectoryIdentity(Path.GetDirectoryName(Path.GetFullPath(path))); return new Pin(); }
   private sealed class Pin : IDisposable { public void Dispose() {} }
 }
